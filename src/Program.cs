@@ -63,7 +63,7 @@ namespace Coruscant_FW_Update
                     settings.WindowlessRenderingEnabled = true;
                     settings.RegisterScheme(new CefCustomScheme
                     {
-                        SchemeName = "elmetechtml",
+                        SchemeName = "corsairhtml",
                         SchemeHandlerFactory = new HtmlResourceHandlerFactory(),
                         IsCorsEnabled = true,
                     });

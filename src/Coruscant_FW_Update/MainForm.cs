@@ -1,6 +1,5 @@
 using AntdUI;
 using CefSharp;
-using CefSharp.Handler;
 using CefSharp.WinForms;
 using CoruscantLibrary;
 using Microsoft.Win32;
