@@ -61,30 +61,25 @@ namespace Coruscant_FW_Update.Tests
             }
         }
 
-        [Fact]
-        public void OlderFirmwareIsOfferedAndShippedFirmwareIsUpToDate()
-        {
-            using (var app = new App(stm: "1.0.10"))
-            {
-                Assert.True(app.WaitFor("window.deviceConnect = true"), app.Output);
-                Assert.DoesNotContain("setUpdateState", app.Output);
-            }
-            using (var app = new App(stm: "V1.0.17"))
-            {
-                Assert.True(app.WaitFor("setUpdateState('success1')"), app.Output);
-            }
-        }
-
-        // the flash version is compared by its numbers, and a '?' in it reads as 0
+        // versions are compared by their numbers, not as text, and a '?' in the flash version reads as 0
         [Theory]
-        [InlineData("0501V_RC3", true)]
-        [InlineData("0501V_RC?21", false)]
-        public void FlashVersionIsComparedByItsNumbers(string flashVersion, bool offered)
+        [InlineData("1.0.10", "0501V_RC21", true)]
+        [InlineData("V1.0.17", "0501V_RC21", false)]
+        [InlineData("V1.0.17", "0501V_RC3", true)]
+        [InlineData("V1.0.17", "0501V_RC?21", false)]
+        public void DeviceStateOffersAnUpdateOnlyForOlderFirmware(string stm, string rtd, bool offered)
         {
-            using (var app = new App(stm: "V1.0.17", rtd: flashVersion))
+            using (var app = new App(stm, rtd))
             {
-                Assert.True(app.WaitFor("window.deviceConnect = true"), app.Output);
-                Assert.Equal(!offered, app.Output.Contains("setUpdateState('success1')"));
+                if (offered)
+                {
+                    Assert.True(app.WaitFor("window.deviceConnect = true"), app.Output);
+                    Assert.DoesNotContain("setUpdateState", app.Output);
+                }
+                else
+                {
+                    Assert.True(app.WaitFor("setUpdateState('success1')"), app.Output);
+                }
             }
         }
 
