@@ -22,20 +22,16 @@ namespace AntdUI
             get { return maximized && base.WindowState != FormWindowState.Minimized ? FormWindowState.Maximized : base.WindowState; }
             set
             {
-                if (value == FormWindowState.Minimized || base.WindowState == FormWindowState.Minimized)
+                base.WindowState = value == FormWindowState.Minimized ? value : FormWindowState.Normal;
+                if (value != FormWindowState.Minimized && (value == FormWindowState.Maximized) != maximized)
                 {
-                    base.WindowState = value == FormWindowState.Minimized ? value : FormWindowState.Normal;
+                    maximized = !maximized;
+                    if (maximized)
+                    {
+                        restoreBounds = Bounds;
+                    }
+                    Bounds = maximized ? Screen.FromControl(this).WorkingArea : restoreBounds;
                 }
-                if (value == FormWindowState.Minimized || (value == FormWindowState.Maximized) == maximized)
-                {
-                    return;
-                }
-                maximized = value == FormWindowState.Maximized;
-                if (maximized)
-                {
-                    restoreBounds = Bounds;
-                }
-                Bounds = maximized ? Screen.FromControl(this).WorkingArea : restoreBounds;
             }
         }
     }
