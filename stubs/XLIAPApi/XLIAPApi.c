@@ -4,7 +4,6 @@
    with is stored there. Only the five functions that src/XLIAPApi.cs declares. */
 #include <stdio.h>
 #include <stdlib.h>
-#include <string.h>
 
 typedef void (*ProgressCallback)(int percent);
 
