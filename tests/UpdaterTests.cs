@@ -114,14 +114,19 @@ namespace Coruscant_FW_Update.Tests
             }
         }
 
-        [Fact]
-        public void UpdateFailsWhenTheTouchControllerIsGone()
+        // the touch controller goes before it shows in IAP mode, or while it is flashed, alone or after the STM
+        [Theory]
+        [InlineData("V1.0.17", "value = '2'", 1500)]
+        [InlineData("V1.0.17", "setProgress(", 0)]
+        [InlineData("1.0.10", "setProgress('90')", 0)]
+        public void UpdateFailsWhenTheTouchControllerIsGone(string stm, string printed, int delay)
         {
-            using (var app = new App(stm: "V1.0.17", touch: "V2.0.20_RC10"))
+            using (var app = new App(stm, touch: "V2.0.20_RC10"))
             {
                 Assert.True(app.WaitFor("window.deviceConnect = true"), app.Output);
                 app.Type("bridge.updateFirmware()");
-                Thread.Sleep(1500);
+                Assert.True(app.WaitFor(printed), app.Output);
+                Thread.Sleep(delay);
                 Environment.SetEnvironmentVariable("XENEON_EDGE_TOUCH", null);
                 Assert.True(app.WaitFor("setUpdateState('fail')", 30), app.Output);
             }

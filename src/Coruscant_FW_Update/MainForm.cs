@@ -541,6 +541,10 @@ namespace Coruscant_FW_Update
                                         for (int i = 0; i < retCount; i++)
                                         {
                                             ret = XLIAPApi.DeviceFwUpgrade(i, this.tempFilePath, TouchProgress);
+                                            if (ret != 0)
+                                            {
+                                                browser.ExecuteScriptAsync($"setUpdateState('fail')");
+                                            }
                                         }
                                     }
                                     else
@@ -832,6 +836,10 @@ namespace Coruscant_FW_Update
                         for (int i = 0; i < retCount; i++)
                         {
                             ret = XLIAPApi.DeviceFwUpgrade(i, this.tempFilePath, TouchProgress);
+                            if (ret != 0)
+                            {
+                                browser.ExecuteScriptAsync($"setUpdateState('fail')");
+                            }
                         }
                     }
                     else

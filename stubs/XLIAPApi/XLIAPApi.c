@@ -1,9 +1,11 @@
 /* Stand-in for XLIAPApi.dll, the touch controller maker's native library, which can't be had.
    It simulates one touch controller, present while XENEON_EDGE_TOUCH holds its firmware version;
    an image starts with the version it carries, ended by a NUL byte, and the version it is flashed
-   with is stored there. Only the five functions that src/XLIAPApi.cs declares. */
+   with is stored there; a chunk takes a while to flash, and the flash fails if the controller
+   goes meanwhile. Only the five functions that src/XLIAPApi.cs declares. */
 #include <stdio.h>
 #include <stdlib.h>
+#include <unistd.h>
 
 typedef void (*ProgressCallback)(int percent);
 
@@ -12,6 +14,8 @@ static int iap_mode;
 static const char *version(void)
 {
     const char *v = getenv("XENEON_EDGE_TOUCH");
+    if (!v || !*v)
+        iap_mode = 0; /* gone: back, it runs its firmware */
     return v && *v ? v : NULL;
 }
 
@@ -54,6 +58,9 @@ int DeviceFwUpgrade(int idx, const char *file, ProgressCallback cb)
     total = ftell(f);
     rewind(f);
     while ((n = fread(chunk, 1, sizeof chunk, f)) > 0) {
+        usleep(100000);
+        if (!version())
+            break;
         if (taken == 0)
             snprintf(image_version, sizeof image_version, "%.*s", (int)n, chunk);
         taken += n;
