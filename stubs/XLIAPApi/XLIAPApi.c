@@ -14,9 +14,11 @@ static int iap_mode;
 static const char *version(void)
 {
     const char *v = getenv("XENEON_EDGE_TOUCH");
-    if (!v || !*v)
-        iap_mode = 0; /* gone: back, it runs its firmware */
-    return v && *v ? v : NULL;
+    if (!v || !*v) {
+        iap_mode = 0; /* gone, so when it is back it runs its firmware */
+        return NULL;
+    }
+    return v;
 }
 
 int ScanRunDevices(void)
