@@ -4,7 +4,6 @@ using CefSharp.WinForms;
 using CoruscantLibrary;
 using Microsoft.Win32;
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
@@ -13,14 +12,12 @@ using System.IO.Compression;
 using System.Linq;
 using System.Management;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Forms;
-using static Coruscant_FW_Update.MainForm;
 
 namespace Coruscant_FW_Update
 {

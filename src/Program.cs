@@ -2,7 +2,6 @@ using CefSharp;
 using CefSharp.WinForms;
 using System;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;

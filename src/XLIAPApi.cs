@@ -1,15 +1,9 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows.Forms;
 
 namespace Coruscant_FW_Update
 {
-    using System;
-    using System.Diagnostics.Eventing.Reader;
-    using System.Runtime.InteropServices;
-    using System.Text;
-
     /// <summary>
     /// Wrapper for XLIAPApi.dll, all calls are stdcall.
     /// </summary>
