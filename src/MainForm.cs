@@ -638,7 +638,6 @@ namespace Coruscant_FW_Update
         public void ResizeWindow(string direction)
         {
             int WM_SYSCOMMAND = 0x0112;
-            int SC_SIZE = 0xF000;
 
             ReleaseCapture();
             int size = SC_SIZE;
