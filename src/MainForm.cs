@@ -295,18 +295,18 @@ namespace Coruscant_FW_Update
                         else
                         {
                             float progress = 0.55f;
-                            int starNum = 45;
+                            int startNum = 45;
                             if (GetBit(upgradeType, 0) == 0 && GetBit(upgradeType, 2) == 1) //Rtd & Touch
                             {
                                 progress = 0.9f;
-                                starNum = 10;
+                                startNum = 10;
                             }
                             else if (GetBit(upgradeType, 0) == 1 && GetBit(upgradeType, 2) == 0) //Stm & Rtd
                             {
                                 progress = 0.65f;
-                                starNum = 35;
+                                startNum = 35;
                             }
-                            browser.ExecuteScriptAsync($"setProgress('{(int)(starNum + info.Progress * progress)}')");
+                            browser.ExecuteScriptAsync($"setProgress('{(int)(startNum + info.Progress * progress)}')");
                         }
                         if (info.Progress == 100)
                         {
@@ -492,14 +492,14 @@ namespace Coruscant_FW_Update
                             {
                                 if (deviceId != 2)
                                 {
-                                    int starNum = 30;
+                                    int startNum = 30;
                                     if (GetBit(upgradeType, 1) == 0 && GetBit(upgradeType, 2) == 1) // Rtd,Touch
                                     {
-                                        starNum = 85;
+                                        startNum = 85;
                                     }
                                     for (int i = 0; i < 5; i++)
                                     {
-                                        browser.ExecuteScriptAsync($"setProgress('{starNum + i}')");
+                                        browser.ExecuteScriptAsync($"setProgress('{startNum + i}')");
                                         await Task.Delay(2000);
                                     }
                                 }
